@@ -53,7 +53,7 @@ namespace Example
                 foreach (var command in args.Skip(1))
                 {
                     var reply = transport.Send(Convert.ToByte(command, 16), payload: new byte[] { 0x10, 0x20 });
-                    Console.WriteLine($"Reply to {command}: {BitConverter.ToString(reply).Replace('-', ' ')}");
+                    Console.WriteLine($"Reply to {command}: {DumpLogger.DumpBufferToString(reply, reply.Length - 1)}");
                 }
             }
         }
