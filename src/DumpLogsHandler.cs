@@ -39,8 +39,12 @@ namespace SensorsTransportCommon
                 // open per handler.
                 if (!string.IsNullOrEmpty(_dumpPath))
                 {
-                    _dumpHandler?.Close();
-                    _dumpHandler = null;
+                    // Waits for a buffer that the worker is writing, so none goes to a closed file.
+                    lock (_dumpHandlerLock)
+                    {
+                        _dumpHandler?.Close();
+                        _dumpHandler = null;
+                    }
                     _dumpPath = string.Empty;
                 }
 
@@ -58,6 +62,7 @@ namespace SensorsTransportCommon
         /// Handler used for dumping to file.
         /// </summary>
         private DumpHandler _dumpHandler;
+        private readonly object _dumpHandlerLock = new object();
 
         /// <summary>
         /// Blocking collection used to dump buffers.
@@ -172,7 +177,10 @@ namespace SensorsTransportCommon
                             // debug log alone.
                             if (mBuffersToLogQueueItem.bufferType == DumpBufferType.ResponseBuffer)
                             {
-                                _dumpHandler?.DumpBuffer(buff, mBuffersToLogQueueItem.bufferType);
+                                lock (_dumpHandlerLock)
+                                {
+                                    _dumpHandler?.DumpBuffer(buff, mBuffersToLogQueueItem.bufferType);
+                                }
                             }
                         }
                     }

@@ -108,6 +108,14 @@ namespace SensorsTransportCommon
         {
             IsTransportOpen = false;
             TelemetryClient = telemetryClient;
+            // The previous handler's worker drains its queue and stops, and its dump file is closed,
+            // before the new handler replaces it.
+            if (DumpLogsHandler != null)
+            {
+                DumpLogsHandler.IsFinishedSendingLogs = true;
+                DumpLogsHandler.Dispose();
+            }
+
             // Assigned after IsTransportOpen is set to false, which is safe only because false
             // never touches DumpLogsHandler.
             DumpLogsHandler = new DumpLogsHandler(telemetryClient);

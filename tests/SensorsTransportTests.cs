@@ -127,7 +127,15 @@ namespace SensorsTransportCommon.Tests
         [Fact]
         public void DisposeClosesOnlyAnOpenTransportAndDrainsTheQueue()
         {
+            var replaced = new TestTransport();
+            replaced.OpenTransport();
+            var replacedHandler = replaced.Handler;
+            var replacedPath = Path.GetTempFileName();
+            replaced.DumpPath = replacedPath;
+            // A new transport replaces the shared handler, stopping the old worker and closing its file.
             var idle = new TestTransport();
+            Assert.False(replacedHandler.IsLogging);
+            AssertClosed(replacedPath);
             idle.Dispose();
             Assert.Equal(0, idle.CloseCount);
 
