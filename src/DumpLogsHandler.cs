@@ -170,8 +170,8 @@ namespace SensorsTransportCommon
                             var buff = DumpLogger.DumpBufferToString(mBuffersToLogQueueItem.buffer,
                                 mBuffersToLogQueueItem.headerLength - 1);
                             var bufferTypeStr = mBuffersToLogQueueItem.bufferType == DumpBufferType.ResponseBuffer
-                                ? "Response buffer:     "
-                                : "Send Buffer:         ";
+                                ? SensorsDumpLoggerConstants.LOG_INPUT_BUFFER_PREFIX
+                                : SensorsDumpLoggerConstants.LOG_OUTPUT_BUFFER_PREFIX;
                             _dumpLog?.Debug($"{bufferTypeStr} {buff}");
                             // Only response buffers go to the dump file; sent buffers reach the
                             // debug log alone.

@@ -1,7 +1,7 @@
 namespace SensorsTransportCommon
 {
     /// <summary>
-    /// These prefixes match the text written by the DumpLogsHandler worker, so keep both in step.
+    /// Prefixes of the buffer lines that the DumpLogsHandler worker writes to the dump log.
     /// </summary>
     public static class SensorsDumpLoggerConstants
     {
