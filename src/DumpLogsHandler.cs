@@ -134,7 +134,7 @@ namespace SensorsTransportCommon
             try
             {
                 var isTakenInTime = false;
-                var mBuffersToLogQueueItem = (buffer: (byte[])null, bufferType: default(DumpBufferType), headerLength: 0);
+                var bufferToLog = (buffer: (byte[])null, bufferType: default(DumpBufferType), headerLength: 0);
                 // The loop runs until IsFinishedSendingLogs is set, then keeps draining only while
                 // the last take succeeded and no cancellation was requested, so one empty 500 ms
                 // wait after the flag ends it.
@@ -144,9 +144,9 @@ namespace SensorsTransportCommon
                     {
                         // Clears the previous item so a failed or timed-out take never reprocesses
                         // the last buffer.
-                        mBuffersToLogQueueItem.buffer = null;
-                        mBuffersToLogQueueItem.bufferType = default;
-                        mBuffersToLogQueueItem.headerLength = 0;
+                        bufferToLog.buffer = null;
+                        bufferToLog.bufferType = default;
+                        bufferToLog.headerLength = 0;
 
                         try
                         {
@@ -154,7 +154,7 @@ namespace SensorsTransportCommon
                             // is rechecked even when nothing is queued; cancelling the token from
                             // Dispose ends the wait at once.
                             isTakenInTime = mBuffersToLogQueue.TryTake(
-                                out mBuffersToLogQueueItem,
+                                out bufferToLog,
                                 TIMEOUT_WAIT_FOR_LOG_TO_DUMP,
                                 mLogBuffersThreadCancellationToken.Token);
                         }
@@ -167,19 +167,19 @@ namespace SensorsTransportCommon
                         {
                             // Passes headerLength minus one; a headerLength of 0 therefore reaches
                             // DumpBufferToString as -1.
-                            var buff = DumpLogger.DumpBufferToString(mBuffersToLogQueueItem.buffer,
-                                mBuffersToLogQueueItem.headerLength - 1);
-                            var bufferTypeStr = mBuffersToLogQueueItem.bufferType == DumpBufferType.ResponseBuffer
+                            var buff = DumpLogger.DumpBufferToString(bufferToLog.buffer,
+                                bufferToLog.headerLength - 1);
+                            var bufferTypeStr = bufferToLog.bufferType == DumpBufferType.ResponseBuffer
                                 ? SensorsDumpLoggerConstants.LOG_INPUT_BUFFER_PREFIX
                                 : SensorsDumpLoggerConstants.LOG_OUTPUT_BUFFER_PREFIX;
                             _dumpLog?.Debug($"{bufferTypeStr} {buff}");
                             // Only response buffers go to the dump file; sent buffers reach the
                             // debug log alone.
-                            if (mBuffersToLogQueueItem.bufferType == DumpBufferType.ResponseBuffer)
+                            if (bufferToLog.bufferType == DumpBufferType.ResponseBuffer)
                             {
                                 lock (_dumpHandlerLock)
                                 {
-                                    _dumpHandler?.DumpBuffer(buff, mBuffersToLogQueueItem.bufferType);
+                                    _dumpHandler?.DumpBuffer(buff, bufferToLog.bufferType);
                                 }
                             }
                         }
